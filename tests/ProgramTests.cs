@@ -1,0 +1,90 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Xml.Linq;
+using Xunit;
+
+namespace Install.Tests
+{
+    public class ProgramTests : IDisposable
+    {
+        const string Seeded = "/usr/local/bin:/usr/bin";
+        static readonly string ValuesFile = Path.Combine("registry", "LocalMachine", "system", "currentcontrolset", "control", "session manager", "environment", "values.xml");
+        readonly string root = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+        readonly string kit;
+        readonly string bin;
+
+        public ProgramTests()
+        {
+            kit = Path.Combine(root, "kit");
+            bin = Path.Combine(kit, "bin");
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(root, ValuesFile)));
+            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, ValuesFile), Path.Combine(root, ValuesFile));
+        }
+
+        public void Dispose() => Directory.Delete(root, true);
+
+        void MakeKit(params string[] folders)
+        {
+            Directory.CreateDirectory(bin);
+            foreach (string folder in folders)
+                Directory.CreateDirectory(Path.Combine(kit, folder));
+        }
+
+        (string output, int exitCode) Run()
+        {
+            var start = new ProcessStartInfo("mono", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Install.exe"))
+            {
+                WorkingDirectory = bin,
+                UseShellExecute = false,
+                RedirectStandardInput = true,
+                RedirectStandardOutput = true
+            };
+            start.EnvironmentVariables["MONO_IOMAP"] = "all";
+            start.EnvironmentVariables["MONO_REGISTRY_PATH"] = Path.Combine(root, "registry");
+            using (Process process = Process.Start(start))
+            {
+                process.StandardInput.Close();
+                string output = process.StandardOutput.ReadToEnd();
+                process.WaitForExit();
+                return (output, process.ExitCode);
+            }
+        }
+
+        string PathValue() => XDocument.Load(Path.Combine(root, ValuesFile)).Root.Element("value").Value;
+
+        [Fact]
+        public void SavesTheKitFoldersAndPutsTheApplicationFolderFirstOnPath()
+        {
+            MakeKit("include", "filters", "images/usrp");
+
+            Assert.Equal(
+                $"Current directory: {bin}\nInclude Path     : {kit}\\include\nFilter Path      : {kit}\\filters\n" +
+                $"USRP Image Path  : {kit}\\images\\usrp\n{bin} will be added to path\nPath was added\n",
+                Run().output);
+            Assert.Equal(bin + ";" + Seeded, PathValue());
+        }
+
+        [Fact]
+        public void LeavesPathAsItIsWhenTheFolderIsAlreadyOnIt()
+        {
+            MakeKit("include", "filters", "images/usrp");
+            Run();
+
+            Assert.EndsWith($"{bin} will be added to path\nPath cannot be added\n", Run().output);
+            Assert.Equal(bin + ";" + Seeded, PathValue());
+        }
+
+        [Fact]
+        public void StopsAtTheFirstMissingFolder()
+        {
+            MakeKit("include", "images/usrp");
+
+            var (output, exitCode) = Run();
+
+            Assert.Equal($"Current directory: {bin}\nInclude Path     : {kit}\\include\n", output);
+            Assert.Equal(0, exitCode);
+            Assert.Equal(Seeded, PathValue());
+        }
+    }
+}
