@@ -13,13 +13,15 @@ namespace Install.Tests
         readonly string root = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
         readonly string kit;
         readonly string bin;
+        readonly string values;
 
         public ProgramTests()
         {
             kit = Path.Combine(root, "kit");
             bin = Path.Combine(kit, "bin");
-            Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(root, ValuesFile)));
-            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, ValuesFile), Path.Combine(root, ValuesFile));
+            values = Path.Combine(root, ValuesFile);
+            Directory.CreateDirectory(Path.GetDirectoryName(values));
+            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, ValuesFile), values);
         }
 
         public void Dispose() => Directory.Delete(root, true);
@@ -51,7 +53,7 @@ namespace Install.Tests
             }
         }
 
-        string PathValue() => XDocument.Load(Path.Combine(root, ValuesFile)).Root.Element("value").Value;
+        string PathValue() => XDocument.Load(values).Root.Element("value").Value;
 
         [Fact]
         public void SavesTheKitFoldersAndPutsTheApplicationFolderFirstOnPath()
