@@ -50,6 +50,8 @@ namespace Install
             RegistryKey path = root.OpenSubKey(keyPath, false);
             // read the current path value
             string value = path.GetValue("Path").ToString();
+            // close the key
+            path.Close();
 
             // A missing Path value throws on ToString before this check; only an existing empty
             // value reaches here.
@@ -60,9 +62,8 @@ namespace Install
             }
             else
             {
-                // This search is case-sensitive and matches substrings, so "C:\kit" is treated as
-                // present when "C:\kit\bin" already is.
-                if (value.IndexOf(varName) == -1)
+                // Whole entries are compared without regard to case, as Windows treats folder names.
+                if (!value.Split(';').Any(entry => string.Equals(entry, varName, StringComparison.OrdinalIgnoreCase)))
                 {
                     // if varName is not already in there, add varName
                     value = string.Format("{0};{1}", varName, value);
@@ -94,9 +95,6 @@ namespace Install
                     }
                 }
             }
-
-            // close the key
-            path.Close();
 
             // now write a new value for this key
             path = root.OpenSubKey(keyPath, true);
