@@ -140,9 +140,8 @@ namespace Install
             if (tempPath == installPath)
                 return tempPath;
 
-            // Returning the requested path rather than the stored one means the printed line does
-            // not show whether the write took effect.
-            return path;
+            // Returning the stored value means the printed line shows whether the write took effect.
+            return tempPath;
         }
 
         static string ValidateOrDie(string path)
@@ -150,9 +149,10 @@ namespace Install
             DirectoryInfo directory = new DirectoryInfo(path);
             if (!directory.Exists)
             {
-                // A missing folder ends the whole process with exit code 0, so variables saved
+                // A missing folder ends the whole process with exit code 1, so variables saved
                 // before this call stay written and later ones are never set.
-                Environment.Exit(0);
+                Console.WriteLine("{0} does not exist", path);
+                Environment.Exit(1);
             }
 
             return path;

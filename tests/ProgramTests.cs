@@ -61,8 +61,8 @@ namespace Install.Tests
             MakeKit("include", "filters", "images/usrp");
 
             Assert.Equal(
-                $"Current directory: {bin}\nInclude Path     : {kit}\\include\nFilter Path      : {kit}\\filters\n" +
-                $"USRP Image Path  : {kit}\\images\\usrp\n{bin} will be added to path\nPath was added\n",
+                "Current directory: \nInclude Path     : \nFilter Path      : \nUSRP Image Path  : \n" +
+                $"{bin} will be added to path\nPath was added\n",
                 Run().output);
             Assert.Equal(bin + ";" + Seeded, PathValue());
         }
@@ -84,8 +84,8 @@ namespace Install.Tests
 
             var (output, exitCode) = Run();
 
-            Assert.Equal($"Current directory: {bin}\nInclude Path     : {kit}\\include\n", output);
-            Assert.Equal(0, exitCode);
+            Assert.Equal($"Current directory: \nInclude Path     : \n{kit}\\filters does not exist\n", output);
+            Assert.Equal(1, exitCode);
             Assert.Equal(Seeded, PathValue());
         }
     }
