@@ -137,9 +137,6 @@ namespace Install
 
             tempPath = Environment.GetEnvironmentVariable(env, EnvironmentVariableTarget.Machine);
 
-            if (tempPath == installPath)
-                return tempPath;
-
             // Returning the stored value means the printed line shows whether the write took effect.
             return tempPath;
         }
