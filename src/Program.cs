@@ -40,7 +40,7 @@ namespace Install
         /// Returns true only when the registry Path was rewritten; the new folder is put first so
         /// it is searched before existing entries.
         /// </summary>
-        static bool SetPath(string varName)
+        static bool SetPath(string folder)
         {
             // system environment keys are contained in the registry, found under the following root
             RegistryKey root = Registry.LocalMachine;
@@ -58,29 +58,29 @@ namespace Install
             if (string.IsNullOrEmpty(value))
             {
                 // if path is empty set it to the new value
-                value = varName;
+                value = folder;
             }
             else
             {
                 // Whole entries are compared without regard to case, as Windows treats folder names.
-                if (!value.Split(';').Any(entry => string.Equals(entry, varName, StringComparison.OrdinalIgnoreCase)))
+                if (!value.Split(';').Any(entry => string.Equals(entry, folder, StringComparison.OrdinalIgnoreCase)))
                 {
-                    // if varName is not already in there, add varName
-                    value = string.Format("{0};{1}", varName, value);
+                    // if folder is not already in there, add folder
+                    value = string.Format("{0};{1}", folder, value);
                 }
                 else
                 {
-                    // get the position of varName
-                    int pos = value.IndexOf(varName);
+                    // get the position of folder
+                    int pos = value.IndexOf(folder);
 
-                    // make sure varName was found
+                    // make sure folder was found
                     if (pos != -1)
                     {
-                        // check that the whole of varName fits in the value
-                        if (pos + varName.Length > value.Length)
+                        // check that the whole of folder fits in the value
+                        if (pos + folder.Length > value.Length)
                         {
                         }
-                        else if (value.Substring(pos, varName.Length).ToLower() == varName.ToLower())
+                        else if (value.Substring(pos, folder.Length).ToLower() == folder.ToLower())
                         {
                             // the path already exists in the path variable so we are done
                             return false;
