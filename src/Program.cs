@@ -135,10 +135,8 @@ namespace Install
                 Console.WriteLine("{0}: {1}", env, ex.Message);
             }
 
-            tempPath = Environment.GetEnvironmentVariable(env, EnvironmentVariableTarget.Machine);
-
             // Returning the stored value means the printed line shows whether the write took effect.
-            return tempPath;
+            return Environment.GetEnvironmentVariable(env, EnvironmentVariableTarget.Machine);
         }
 
         static string ValidateOrDie(string path)
